@@ -1,0 +1,18 @@
+namespace TalbeZa
+{
+    public partial class App : Application
+    {
+        public App()
+        {
+            InitializeComponent();
+        }
+
+        protected override Window CreateWindow(IActivationState? activationState)
+        {
+            // Every window the platform asks for gets a new MainPage.
+            var window = new Window(new MainPage()) { Title = "TalbeZa" };
+
+            return window;
+        }
+    }
+}
