@@ -1,4 +1,6 @@
+#if ANDROID
 using Android.Webkit;
+#endif
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -11,6 +13,7 @@ public partial class MainPage : ContentPage
         InitializeComponent();
     }
 
+#if ANDROID
     public async Task HandleBackAsync()
     {
         if (blazorWebView.Handler?.PlatformView is not Android.Webkit.WebView webView)
@@ -64,4 +67,5 @@ public partial class MainPage : ContentPage
         public void OnReceiveValue(Java.Lang.Object? value) =>
             onResult(value?.ToString()?.Trim('"') ?? "");
     }
+#endif
 }

@@ -113,7 +113,7 @@ public class AndroidDeviceKey : IDeviceKey
         var key = LoadKeyStore().GetKey(Alias, null);
         var privateKey = key?.JavaCast<IPrivateKey>()
             ?? throw new DeviceKeyException("Nincs eszközkulcs. Regisztráld újra az eszközt.",
-                wasInvalidated: true);
+                keyInvalidated: true);
 
         // The signature is initialised before the prompt, because CryptoObject must carry an
         // initialised Signature that the biometric result then unlocks.
@@ -129,7 +129,7 @@ public class AndroidDeviceKey : IDeviceKey
             throw new DeviceKeyException(
                 "Az ujjlenyomatok megváltoztak a telefonon, ezért a kulcs biztonsági okból érvénytelen " +
                 "lett. Regisztráld újra az eszközt.",
-                wasInvalidated: true);
+                keyInvalidated: true);
         }
 
         // Ha egy előző ujjlenyomat-ablak még mindig fogva tartja az alkalmazást, induláskor az

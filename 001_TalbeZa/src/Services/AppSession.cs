@@ -15,7 +15,7 @@ public sealed class AppSession
     public Guid? DeviceId => current?.DeviceId;
     public string? FullName => current?.FullName;
     public string? Email => current?.Email;
-    public UserRole Role => current?.Role ?? UserRole.Member;
+    public UserRole Role => current?.Role ?? UserRole.Client;
     public bool IsSignedIn => current is not null && localExpiresAt > DateTime.UtcNow;
 
     public void SignIn(AuthResponse response)

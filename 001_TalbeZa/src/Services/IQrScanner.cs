@@ -9,5 +9,5 @@ public interface IQrScanner
     bool IsSupported { get; }
 
     /// <summary>Megnyitja a szkennert; a beolvasott szöveget adja vissza.</summary>
-    Task<string> ScanAsync();
+    Task<string?> ScanAsync();
 }

@@ -1,6 +1,8 @@
 using Microsoft.Maui.ApplicationModel;
 using MauiPlatform = Microsoft.Maui.ApplicationModel.Platform;
+#if ANDROID
 using AndroidWindowCompat = AndroidX.Core.View.WindowCompat;
+#endif
 
 namespace TalbeZa.Services;
 
@@ -40,6 +42,7 @@ public static class SystemBars
             if (rootPage is not null)
                 rootPage.BackgroundColor = background;
 
+#if ANDROID
             var window = MauiPlatform.CurrentActivity?.Window;
             if (window is null) return;
 
@@ -50,6 +53,7 @@ public static class SystemBars
             // navigation bar follows the status bar.
             controller.AppearanceLightStatusBars = !lightIcons;
             controller.AppearanceLightNavigationBars = !lightIcons;
+#endif
         });
     }
 }

@@ -8,6 +8,6 @@ public class UnsupportedQrScanner : IQrScanner
     /// </summary>
     public bool IsSupported => false;
 
-    public Task<string> ScanAsync()
+    public Task<string?> ScanAsync()
         => throw new PlatformNotSupportedException();
 }

@@ -55,7 +55,7 @@ public partial class Approvals : ComponentBase, IDisposable
             error = "Ez nem TalbeZa QR-kód.";
             return;
         }
-        if (qr.Kind == QrKind.Device)
+        if (qr.Kind == QrKind.Pair)
         {
             error = "Ez párosító kód: ez a telefon már a fiókodhoz tartozik. Belépéshez a számítógép belépőoldalán lévő kódot olvasd be.";
             return;

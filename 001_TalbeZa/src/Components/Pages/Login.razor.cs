@@ -506,7 +506,7 @@ public class Login : ComponentBase, IDisposable
         if (qr is null) { error = "Ez nem TalbeZa QR-kód."; return; }
         // A valid code of any other kind gets its own message, which points to where the pairing
         // code is found.
-        if (qr.Kind != QrKind.Pairing)
+        if (qr.Kind != QrKind.Pair)
         {
             error = "Ez belépő kód. Párosításhoz a számítógépen a Profil → Telefon hozzáadása kódját olvasd be.";
             return;
