@@ -30,7 +30,8 @@ public sealed class BrowserWebView(IServiceProvider services, Uri appBaseUri, IF
                 if (event.data.startsWith('navigate:')) location.href = event.data.substring(9);
                 else receivers.forEach(receive => receive(event.data.substring(4)));
             };
-            socket.onopen = () => Blazor.start();
+            // The socket can open before blazor.webview.js has run.
+            socket.onopen = () => window.Blazor ? Blazor.start() : addEventListener('load', () => Blazor.start());
             document.addEventListener('visibilitychange', () => {
                 if (document.visibilityState === 'visible' && socket.readyState === WebSocket.OPEN) socket.send('resumed');
             });

@@ -135,38 +135,6 @@ public class Login : ComponentBase, IDisposable
             builder.AddAttribute(40, "class", "welcome-hint");
             builder.AddContent(41, busy ? "Ha nem jelent meg a kérés, koppints ide" : "Koppints a belépéshez");
             builder.CloseElement();
-
-            if (awaitingConfirmation)
-            {
-                builder.OpenElement(42, "div");
-                builder.AddAttribute(43, "class", "welcome-card");
-                builder.AddMarkupContent(44, "<strong>Erősítsd meg az e-mail címed</strong>\r\n                    ");
-                builder.OpenElement(45, "span");
-                builder.AddMarkupContent(46, "Megerősítő levelet küldtünk a(z) ");
-                builder.OpenElement(47, "strong");
-                builder.AddContent(48, Auth.RegisteredEmail);
-                builder.CloseElement();
-                builder.AddMarkupContent(49, " címre. Kattints a levélben lévő linkre, majd koppints az ujjlenyomatra.");
-                builder.CloseElement();
-                if (resent)
-                {
-                    builder.AddMarkupContent(50, "<span class=\"welcome-note\">Elküldtük. Nézd meg a Spam mappát is.</span>");
-                }
-                else
-                {
-                    builder.OpenElement(51, "button");
-                    builder.AddAttribute(52, "class", "fs-secondary");
-                    builder.AddAttribute(53, "disabled", busy);
-                    builder.AddAttribute(54, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ResendAsync));
-                    builder.OpenComponent<Icon>(55);
-                    builder.AddComponentParameter(56, "Name", "mail");
-                    builder.AddComponentParameter(57, "Size", 20);
-                    builder.CloseComponent();
-                    builder.AddMarkupContent(58, " Levél újraküldése");
-                    builder.CloseElement();
-                }
-                builder.CloseElement();
-            }
         }
         else if (mode == Mode.Menu)
         {
@@ -353,6 +321,38 @@ public class Login : ComponentBase, IDisposable
 
             builder.CloseElement();
         }
+        // A password sign-in that got 403 shows this card too, with the address typed there.
+        if (awaitingConfirmation)
+        {
+            builder.OpenElement(42, "div");
+            builder.AddAttribute(43, "class", "welcome-card");
+            builder.AddMarkupContent(44, "<strong>Erősítsd meg az e-mail címed</strong>\r\n                    ");
+            builder.OpenElement(45, "span");
+            builder.AddMarkupContent(46, "Megerősítő levelet küldtünk a(z) ");
+            builder.OpenElement(47, "strong");
+            builder.AddContent(48, Auth.RegisteredEmail ?? email);
+            builder.CloseElement();
+            builder.AddMarkupContent(49, " címre. Kattints a levélben lévő linkre, majd koppints az ujjlenyomatra.");
+            builder.CloseElement();
+            if (resent)
+            {
+                builder.AddMarkupContent(50, "<span class=\"welcome-note\">Elküldtük. Nézd meg a Spam mappát is.</span>");
+            }
+            else
+            {
+                builder.OpenElement(51, "button");
+                builder.AddAttribute(52, "class", "fs-secondary");
+                builder.AddAttribute(53, "disabled", busy);
+                builder.AddAttribute(54, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ResendAsync));
+                builder.OpenComponent<Icon>(55);
+                builder.AddComponentParameter(56, "Name", "mail");
+                builder.AddComponentParameter(57, "Size", 20);
+                builder.CloseComponent();
+                builder.AddMarkupContent(58, " Levél újraküldése");
+                builder.CloseElement();
+            }
+            builder.CloseElement();
+        }
         builder.CloseElement();
         builder.AddMarkupContent(185, "\r\n\r\n    ");
 
@@ -476,7 +476,7 @@ public class Login : ComponentBase, IDisposable
     {
         try
         {
-            await Api.ResendConfirmationAsync(Auth.RegisteredEmail ?? "");
+            await Api.ResendConfirmationAsync(Auth.RegisteredEmail ?? email);
             resent = true;
         }
         catch (Exception ex) { error = Shared.Services.Errors.Message(ex); }
