@@ -117,10 +117,12 @@ public class BottomNav : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
+        // Taken first: a component disposed during the refresh has disposed its token source.
+        var token = polling.Token;
         await RefreshAsync();
         // The loop is started without being awaited, so initialization finishes after the first
         // refresh instead of waiting for the timer, which runs until the token is cancelled.
-        PollAsync(polling.Token);
+        PollAsync(token);
     }
 
     private void OnLocationChanged(object? sender, LocationChangedEventArgs e)

@@ -23,10 +23,12 @@ public partial class Approvals : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
+        // Taken first: a component disposed during the refresh has disposed its token source.
+        var token = polling.Token;
         await RefreshAsync();
         // Not awaited, so the first render is not held up by the polling loop. Dispose cancels the
         // token to stop it.
-        PollAsync(polling.Token);
+        PollAsync(token);
     }
 
     private async Task ScanAsync()
