@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Hosting;
 using TalbeZa.Api;
 using TalbeZa.Phone;
@@ -77,6 +78,7 @@ public abstract class AppTest : BunitContext
         Environment.SetEnvironmentVariable("TALBEZA_API_URL", api.Address.ToString());
         Maui = MauiProgram.CreateMauiApp(services => PhoneDevice.Add(services, Phone));
         Services.AddFallbackServiceProvider(Maui.Services);
+        Services.AddSingleton<NavigationManager>(_ => new WebViewNavigation(() => Renderer.Dispatcher));
         // Scoped, so that it takes the page's NavigationManager (bunit's) as in a web view.
         Services.AddScoped<IAccountActions>(sp => new AppAccountActions(Get<AppSession>(), Get<AuthApi>(),
             sp.GetRequiredService<NavigationManager>(), Get<CompanyContext>()));
@@ -91,7 +93,7 @@ public abstract class AppTest : BunitContext
     /// <summary>The app at an address, as the web view shows it.</summary>
     protected IRenderedComponent<Routes> Open(string path)
     {
-        Navigation.NavigateTo(path);
+        ((WebViewNavigation)Navigation).StartAt(path);
         return Render<Routes>();
     }
 
@@ -104,6 +106,8 @@ public abstract class AppTest : BunitContext
         await Auth.RegisterAsync(name, email, Password);
         await Api.ConfirmAsync(email);
         await Auth.LoginAsync();
+        // The sign-in's notice to the authentication state goes through the main thread: let it land first.
+        await MainThread.InvokeOnMainThreadAsync(() => { });
         return email;
     }
 
@@ -114,6 +118,58 @@ public abstract class AppTest : BunitContext
 
     protected static void Click(IRenderedComponent<Routes> app, string text) =>
         app.FindAll("button, a").First(b => b.TextContent.Contains(text)).Click();
+
+    /// <summary>
+    /// Does a step that may be repeated until its effect shows: a render that lands between finding
+    /// an element and acting on it leaves the element's handler behind, and the step is lost.
+    /// </summary>
+    protected static void Retry(Action step, Action effect)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            try { effect(); return; }
+            catch (Exception) when (DateTime.UtcNow < until) { }
+            try { step(); }
+            catch (Exception) when (DateTime.UtcNow < until) { }
+            Thread.Sleep(20);
+        }
+    }
+
+    /// <summary>Types into a field (oninput, or onchange with change) until the page shows the value.</summary>
+    protected static void Fill(IRenderedComponent<Routes> app, string selector, string value, string? shown = null, bool change = false) =>
+        Retry(() =>
+        {
+            if (change) app.Find(selector).Change(value);
+            else app.Find(selector).Input(value);
+        }, () => Assert.Equal(shown ?? value, app.Find(selector).GetAttribute("value")));
+}
+
+/// <summary>
+/// Navigation as in a web view: the page reports the new address back a moment later, so a page
+/// that navigates does not re-enter the router while it is still rendering.
+/// </summary>
+public sealed class WebViewNavigation : NavigationManager
+{
+    private readonly Func<Microsoft.AspNetCore.Components.Dispatcher> dispatcher;
+
+    public WebViewNavigation(Func<Microsoft.AspNetCore.Components.Dispatcher> dispatcher)
+    {
+        this.dispatcher = dispatcher;
+        Initialize("http://localhost/", "http://localhost/");
+    }
+
+    public void StartAt(string path) => Uri = ToAbsoluteUri(path).ToString();
+
+    protected override void NavigateToCore(string uri, NavigationOptions options)
+    {
+        var absolute = ToAbsoluteUri(uri).ToString();
+        _ = Task.Run(() => dispatcher().InvokeAsync(() =>
+        {
+            Uri = absolute;
+            NotifyLocationChanged(isInterceptedLink: false);
+        }));
+    }
 }
 
 /// <summary>What the API stand-in answers a computer that starts a QR or password sign-in.</summary>

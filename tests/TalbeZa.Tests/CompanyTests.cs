@@ -13,12 +13,12 @@ public class CompanyTests(ApiFixture api) : AppTest(api)
         var app = Open("vallalkozas");
         Until(app, () => Assert.Contains("Vedd fel az elsőt", app.Markup));
         Click(app, "Új vállalkozás");
-        app.Find("#new-co-name").Input("Teszt Kft.");
-        app.Find("#new-co-tax").Input("1234");
+        Fill(app, "#new-co-name", "Teszt Kft.");
+        Fill(app, "#new-co-tax", "1234");
         app.Find("#new-co-name").Closest("form")!.Submit();
         Assert.Contains("Az adószám 11 számjegyből áll (most 4).", app.Markup);
 
-        app.Find("#new-co-tax").Input("12345678242");
+        Fill(app, "#new-co-tax", "12345678242", "12345678-2-42");
         app.Find("#new-co-name").Closest("form")!.Submit();
         Until(app, () => Assert.Contains("Hiányzó adatok", app.Markup));
         var company = Api.Store.Companies.Single(c => c.Members.ContainsKey(Api.Store.FindAccount(email)!.Id));
@@ -26,7 +26,7 @@ public class CompanyTests(ApiFixture api) : AppTest(api)
         Assert.Equal(company.Id, Get<CompanyContext>().Current!.Id);
         Assert.Contains("statisztikai számjel", app.Find(".od-alert.info").TextContent);
 
-        app.Find("#co-stat").Change("12345678-6920-113-01");
+        Fill(app, "#co-stat", "12345678-6920-113-01", change: true);
         app.Find("#co-stat").Closest("form")!.Submit();
         Until(app, () => Assert.DoesNotContain("statisztikai számjel", app.Find(".od-alert.info").TextContent));
         Assert.Equal("12345678-6920-113-01", company.Basics.StatisticalNumber);
@@ -44,8 +44,8 @@ public class CompanyTests(ApiFixture api) : AppTest(api)
         Until(app, () => Assert.Contains("Még nincs cím rögzítve.", app.Markup));
 
         Click(app, "Új cím");
-        app.Find("#addr-zip").Change("1051");
-        app.Find("#addr-city").Change("Budapest");
+        Fill(app, "#addr-zip", "1051", change: true);
+        Fill(app, "#addr-city", "Budapest", change: true);
         app.Find("#addr-city").Closest("form")!.Submit();
         Until(app, () => Assert.Contains("1051 Budapest", app.Markup));
         Assert.DoesNotContain("székhely", app.Find(".od-alert.info").TextContent);
@@ -63,7 +63,7 @@ public class CompanyTests(ApiFixture api) : AppTest(api)
         Until(app, () => Assert.Equal(2, app.FindAll("tbody tr").Count));
         Assert.Contains("Teszt Iroda", app.Find("tbody").TextContent);
 
-        app.Find(".od-search input").Input("6666 7777");
+        Fill(app, ".od-search input", "6666 7777");
         var row = Assert.Single(app.FindAll("tbody tr"));
         Assert.Contains("Béta Bt.", row.TextContent);
         row.Click();

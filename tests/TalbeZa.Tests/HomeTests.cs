@@ -27,9 +27,8 @@ public class HomeTests(ApiFixture api) : AppTest(api)
         var app = Open("");
         Until(app, () => Assert.Contains("Cég 1", app.Find(".co-switch-btn").TextContent));
 
-        app.Find(".co-switch-btn").Click();
-        Until(app, () => Assert.Equal(6, app.FindAll(".co-switch-item").Count));
-        app.Find(".co-switch-search input").Input("5555 5555");
+        Retry(() => app.Find(".co-switch-btn").Click(), () => Assert.Equal(6, app.FindAll(".co-switch-item").Count));
+        Fill(app, ".co-switch-search input", "5555 5555");
         var item = Assert.Single(app.FindAll(".co-switch-item"));
         Assert.Contains("Cég 5", item.TextContent);
         item.Click();

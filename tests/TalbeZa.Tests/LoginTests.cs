@@ -11,14 +11,14 @@ public class LoginTests(ApiFixture api) : AppTest(api)
         var email = NewEmail();
         var app = Open("login");
         Click(app, "Új fiók létrehozása");
-        app.Find("#app-reg-email").Input(email);
-        app.Find("#app-reg-password").Input(Password);
-        app.Find("#app-reg-again").Input(Password);
+        Fill(app, "#app-reg-email", email);
+        Fill(app, "#app-reg-password", Password);
+        Fill(app, "#app-reg-again", Password);
         app.Find("form").Submit();
         Assert.Contains("Add meg a teljes neved.", app.Markup);
         Assert.Null(Api.Store.FindAccount(email));
 
-        app.Find("#app-name").Input("Kovács  Anna");
+        Fill(app, "#app-name", "Kovács  Anna");
         app.Find("form").Submit();
         Until(app, () => Assert.Contains("Erősítsd meg az e-mail címed", app.Markup));
         var account = Api.Store.FindAccount(email)!;
@@ -39,8 +39,8 @@ public class LoginTests(ApiFixture api) : AppTest(api)
         var account = Api.Store.CreateAccount("Nagy Éva", email, Password);
         var app = Open("login");
         Click(app, "Belépés e-maillel");
-        app.Find("#app-email").Input(email);
-        app.Find("#app-password").Input(Password);
+        Fill(app, "#app-email", email);
+        Fill(app, "#app-password", Password);
         app.Find("form").Submit();
         Until(app, () => Assert.Contains($"Megerősítő levelet küldtünk a(z) <strong>{email}</strong>", app.Markup));
         Assert.False(Session.IsSignedIn);
