@@ -384,13 +384,8 @@ public static class ApiServer
                 if (CompanyRules.ValidateBankAccount(input.AccountNumber) is { } error)
                     return Problem(400, error);
                 var account = input with { AccountNumber = CompanyRules.FormatBankAccount(input.AccountNumber) };
-                var saved = Save(company.BankAccounts, account, input.Id, i => account with { Id = i }, a => a.Id);
-                // One primary account: marking this one unmarks the others.
-                if (input.IsPrimary && saved is IValueHttpResult { Value: Guid primaryId })
-                    for (var i = 0; i < company.BankAccounts.Count; i++)
-                        if (company.BankAccounts[i].Id != primaryId)
-                            company.BankAccounts[i] = company.BankAccounts[i] with { IsPrimary = false };
-                return saved;
+                return OnePrimary(Save(company.BankAccounts, account, input.Id, i => account with { Id = i }, a => a.Id),
+                    input.IsPrimary, company.BankAccounts, a => a.Id, a => a with { IsPrimary = false });
             }));
 
         companies.MapDelete("{id:guid}/bank-accounts/{itemId:guid}", (Guid id, Guid itemId, Store store, HttpContext http) =>
@@ -401,13 +396,8 @@ public static class ApiServer
             {
                 if (string.IsNullOrWhiteSpace(input.Code))
                     return Problem(400, "Add meg a tevékenység kódját.");
-                var saved = Save(company.Activities, input, input.Id, i => input with { Id = i }, a => a.Id);
-                // One primary activity.
-                if (input.IsPrimary && saved is IValueHttpResult { Value: Guid primaryId })
-                    for (var i = 0; i < company.Activities.Count; i++)
-                        if (company.Activities[i].Id != primaryId)
-                            company.Activities[i] = company.Activities[i] with { IsPrimary = false };
-                return saved;
+                return OnePrimary(Save(company.Activities, input, input.Id, i => input with { Id = i }, a => a.Id),
+                    input.IsPrimary, company.Activities, a => a.Id, a => a with { IsPrimary = false });
             }));
 
         companies.MapDelete("{id:guid}/activities/{itemId:guid}", (Guid id, Guid itemId, Store store, HttpContext http) =>
@@ -461,6 +451,16 @@ public static class ApiServer
             return Problem(404, "Ez a tétel már nem létezik.");
         items[index] = input;
         return Results.Ok(id);
+    }
+
+    /// <summary>One primary item: a saved item marked primary unmarks the others.</summary>
+    private static IResult OnePrimary<T>(IResult saved, bool primary, List<T> items, Func<T, Guid> idOf, Func<T, T> unmark)
+    {
+        if (primary && saved is IValueHttpResult { Value: Guid primaryId })
+            for (var i = 0; i < items.Count; i++)
+                if (idOf(items[i]) != primaryId)
+                    items[i] = unmark(items[i]);
+        return saved;
     }
 
     private static IResult Delete<T>(List<T> items, Predicate<T> match) =>
