@@ -68,6 +68,27 @@ public class ApiTests(ApiFixture api)
     }
 
     [Fact]
+    public async Task ALoginRequestIsDecidedOnceWithTheSessionsOwnKey()
+    {
+        var me = await SignedInAsync();
+        var request = await api.PostAsync<DesktopLogin>("api/desktop/password-login", new { me.Email, Password });
+        var pending = Assert.Single(await me.Auth.GetPendingLoginsAsync());
+        Assert.Equal((request.Id, LoginRequestKind.SecondFactor), (pending.Id, pending.Kind));
+        Assert.Equal(HttpStatusCode.NotFound, await StatusOf(() => me.Auth.InspectLoginAsync(request.Id, "nem-ez")));
+
+        using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var challenge = await me.Auth.GetChallengeAsync();
+        Assert.Equal(HttpStatusCode.BadRequest, await StatusOf(() => me.Auth.ApproveLoginAsync(request.Id,
+            new ApproveLoginRequest(null!, challenge.ChallengeId, Sign(stranger, AuthPurpose.ApproveLogin, challenge, request.Id.ToString())))));
+
+        await me.Auth.DenyLoginAsync(request.Id, null!);
+        Assert.Empty(await me.Auth.GetPendingLoginsAsync());
+        challenge = await me.Auth.GetChallengeAsync();
+        Assert.Equal(HttpStatusCode.NotFound, await StatusOf(() => me.Auth.ApproveLoginAsync(request.Id,
+            new ApproveLoginRequest(null!, challenge.ChallengeId, Sign(me.Key, AuthPurpose.ApproveLogin, challenge, request.Id.ToString())))));
+    }
+
+    [Fact]
     public async Task PasswordDeviceNeedsTheRightPasswordAndAConfirmedEmail()
     {
         var (auth, _, _) = Client();
