@@ -57,7 +57,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void SessionEndsAtTheServersExpiryWhateverTheLocalClock()
+    public async Task SessionEndsAtTheServersExpiryWhateverTheLocalClock()
     {
         var session = new AppSession();
         // The server's clock is two hours behind: 30 minutes left there are 30 minutes here.
@@ -68,5 +68,12 @@ public class SessionTests
         session.SignIn(Auth(TimeSpan.FromSeconds(-1), DateTime.UtcNow.AddHours(2)));
         Assert.False(session.IsSignedIn);
         Assert.Null(session.Token);
+
+        // A moment after the server's time: the session signs itself out and says so.
+        var signedOut = new TaskCompletionSource();
+        session.SignIn(Auth(TimeSpan.FromMilliseconds(200), DateTime.UtcNow.AddHours(-2)));
+        session.Changed += () => signedOut.TrySetResult();
+        await signedOut.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Null(session.FullName);
     }
 }

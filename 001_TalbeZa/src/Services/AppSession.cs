@@ -6,6 +6,7 @@ public sealed class AppSession
 {
     private AuthResponse? current;
     private DateTime localExpiresAt;
+    private Timer? expiry;
 
     public event Action? Changed;
     /// <summary>
@@ -22,8 +23,12 @@ public sealed class AppSession
     {
         // Uses the server's own lifetime, so local clock skew doesn't matter. An expiry of 10:30
         // at server time 10:00 means local now plus 30 minutes.
-        localExpiresAt = DateTime.UtcNow + (response.ExpiresAt - response.ServerTime);
+        var lifetime = response.ExpiresAt - response.ServerTime;
+        localExpiresAt = DateTime.UtcNow + lifetime;
         current = response;
+        // Signs out once the lifetime runs out, so that Changed sends the user to the sign-in page.
+        expiry?.Dispose();
+        expiry = new Timer(_ => SignOut(), null, lifetime > TimeSpan.Zero ? lifetime : TimeSpan.Zero, Timeout.InfiniteTimeSpan);
         Changed?.Invoke();
     }
 
