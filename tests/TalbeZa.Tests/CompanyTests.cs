@@ -53,6 +53,21 @@ public class CompanyTests(ApiFixture api) : AppTest(api)
     }
 
     [Fact]
+    public async Task ACompanyOpenedByItsAddressBecomesTheCurrentOne()
+    {
+        var email = await SignUpAsync();
+        var companies = Get<ICompanyService>();
+        await companies.CreateAsync(new NewCompanyInput("Gamma Kft.", "22223333-1-11", false));
+        var delta = await companies.CreateAsync(new NewCompanyInput("Delta Bt.", "88889999-2-22", false));
+        Assert.Equal("Gamma Kft.", (await companies.GetCurrentAsync())!.Name);
+
+        var app = Open($"vallalkozas/{delta}");
+        Until(app, () => Assert.Contains("<h1 class=\"od-title\">Delta Bt.", app.Markup));
+        Assert.Equal("Delta Bt.", app.Find(".co-switch-text strong").TextContent);
+        Assert.Equal(delta, Api.Store.FindAccount(email)!.CurrentCompanyId);
+    }
+
+    [Fact]
     public async Task OfficeListsItsCompaniesAndFindsThemByTaxNumber()
     {
         await SignUpAsync("Könyvelő Kata", ApiFixture.AccountantEmail);

@@ -47,7 +47,12 @@ public class CompanyPage : ComponentBase, IDisposable
 
     private string CurrentTab => Tabs.Any(t => t.Route == Tab) ? Tab! : "";
 
-    protected override void OnInitialized() => Context.Changed += OnContextChanged;
+    /// <summary>Each visit reads the list again, so access granted or changed elsewhere shows.</summary>
+    protected override Task OnInitializedAsync()
+    {
+        Context.Changed += OnContextChanged;
+        return Context.RefreshAsync();
+    }
 
     protected override async Task OnParametersSetAsync()
     {
@@ -56,7 +61,10 @@ public class CompanyPage : ComponentBase, IDisposable
         await LoadAsync();
     }
 
-    /// <summary>Reads the company that the address names, or the current one; an unchanged id is not read again.</summary>
+    /// <summary>
+    /// Reads the company that the address names, or the current one; an unchanged id is not read again.
+    /// A named company of the list becomes the current one, so that the switcher agrees.
+    /// </summary>
     private async Task LoadAsync(bool force = false)
     {
         var id = Id ?? Context.Current?.Id;
@@ -64,6 +72,8 @@ public class CompanyPage : ComponentBase, IDisposable
             return;
         try
         {
+            if (Id is { } named && named != Context.Current?.Id && Context.Companies.Any(c => c.Id == named))
+                await Context.SelectAsync(named);
             detail = id is { } companyId ? await Companies.GetAsync(companyId) : null;
             error = null;
         }
