@@ -68,6 +68,15 @@ public class CompanyTests(ApiFixture api) : AppTest(api)
     }
 
     [Fact]
+    public async Task ACompanyThatIsNotVisibleIsNotFoundWithoutAnError()
+    {
+        await SignUpAsync();
+        var app = Open($"vallalkozas/{Guid.NewGuid()}");
+        Until(app, () => Assert.Contains("A vállalkozás nem található", app.Markup));
+        Assert.Empty(app.FindAll(".od-alert"));
+    }
+
+    [Fact]
     public async Task OfficeListsItsCompaniesAndFindsThemByTaxNumber()
     {
         await SignUpAsync("Könyvelő Kata", ApiFixture.AccountantEmail);

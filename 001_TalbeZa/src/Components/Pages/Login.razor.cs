@@ -324,31 +324,31 @@ public class Login : ComponentBase, IDisposable
         // A password sign-in that got 403 shows this card too, with the address typed there.
         if (awaitingConfirmation)
         {
-            builder.OpenElement(42, "div");
-            builder.AddAttribute(43, "class", "welcome-card");
-            builder.AddMarkupContent(44, "<strong>Erősítsd meg az e-mail címed</strong>\r\n                    ");
-            builder.OpenElement(45, "span");
-            builder.AddMarkupContent(46, "Megerősítő levelet küldtünk a(z) ");
-            builder.OpenElement(47, "strong");
-            builder.AddContent(48, Auth.RegisteredEmail ?? email);
+            builder.OpenElement(200, "div");
+            builder.AddAttribute(201, "class", "welcome-card");
+            builder.AddMarkupContent(202, "<strong>Erősítsd meg az e-mail címed</strong>\r\n                    ");
+            builder.OpenElement(203, "span");
+            builder.AddMarkupContent(204, "Megerősítő levelet küldtünk a(z) ");
+            builder.OpenElement(205, "strong");
+            builder.AddContent(206, Auth.RegisteredEmail ?? email);
             builder.CloseElement();
-            builder.AddMarkupContent(49, " címre. Kattints a levélben lévő linkre, majd koppints az ujjlenyomatra.");
+            builder.AddMarkupContent(207, " címre. Kattints a levélben lévő linkre, majd koppints az ujjlenyomatra.");
             builder.CloseElement();
             if (resent)
             {
-                builder.AddMarkupContent(50, "<span class=\"welcome-note\">Elküldtük. Nézd meg a Spam mappát is.</span>");
+                builder.AddMarkupContent(208, "<span class=\"welcome-note\">Elküldtük. Nézd meg a Spam mappát is.</span>");
             }
             else
             {
-                builder.OpenElement(51, "button");
-                builder.AddAttribute(52, "class", "fs-secondary");
-                builder.AddAttribute(53, "disabled", busy);
-                builder.AddAttribute(54, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ResendAsync));
-                builder.OpenComponent<Icon>(55);
-                builder.AddComponentParameter(56, "Name", "mail");
-                builder.AddComponentParameter(57, "Size", 20);
+                builder.OpenElement(209, "button");
+                builder.AddAttribute(210, "class", "fs-secondary");
+                builder.AddAttribute(211, "disabled", busy);
+                builder.AddAttribute(212, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ResendAsync));
+                builder.OpenComponent<Icon>(213);
+                builder.AddComponentParameter(214, "Name", "mail");
+                builder.AddComponentParameter(215, "Size", 20);
                 builder.CloseComponent();
-                builder.AddMarkupContent(58, " Levél újraküldése");
+                builder.AddMarkupContent(216, " Levél újraküldése");
                 builder.CloseElement();
             }
             builder.CloseElement();
