@@ -70,10 +70,11 @@ public class SessionTests
         Assert.Null(session.Token);
 
         // A moment after the server's time: the session signs itself out and says so.
+        var timed = new AppSession();
         var signedOut = new TaskCompletionSource();
-        session.SignIn(Auth(TimeSpan.FromMilliseconds(200), DateTime.UtcNow.AddHours(-2)));
-        session.Changed += () => signedOut.TrySetResult();
+        timed.SignIn(Auth(TimeSpan.FromMilliseconds(200), DateTime.UtcNow.AddHours(-2)));
+        timed.Changed += () => signedOut.TrySetResult();
         await signedOut.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Null(session.FullName);
+        Assert.Null(timed.FullName);
     }
 }
