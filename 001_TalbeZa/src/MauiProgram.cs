@@ -38,7 +38,15 @@ public static class MauiProgram
         services.AddSingleton<AuthenticationStateProvider, AppAuthenticationStateProvider>();
         services.AddSingleton<IAccountService, ApiAccountService>();
         services.AddSingleton<ICompanyService, ApiCompanyService>();
-        services.AddSingleton<CompanyContext>();
+        services.AddSingleton(sp =>
+        {
+            // Whatever ends the session (the sign-out button, a 401, its expiry, a forgotten phone),
+            // the company list goes with it, so the next account's switcher loads its own.
+            var context = new CompanyContext(sp.GetRequiredService<ICompanyService>());
+            var session = sp.GetRequiredService<AppSession>();
+            session.Changed += () => { if (!session.IsSignedIn) context.Reset(); };
+            return context;
+        });
         // A phone adds phones on the computer, not here.
         services.AddSingleton<IPhonePairing, UnsupportedPhonePairing>();
         services.AddSingleton(new AppRouteOptions(typeof(MauiProgram).Assembly));

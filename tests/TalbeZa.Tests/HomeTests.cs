@@ -36,4 +36,25 @@ public class HomeTests(ApiFixture api) : AppTest(api)
         Assert.Equal(ids[4], Get<CompanyContext>().Current!.Id);
         Assert.Equal(ids[4], Api.Store.FindAccount(email)!.CurrentCompanyId);
     }
+
+    [Fact]
+    public async Task AfterA401AnotherAccountsSwitcherListsOnlyItsOwnCompanies()
+    {
+        await SignUpAsync();
+        await Get<ICompanyService>().CreateAsync(new NewCompanyInput("Alfa Kft.", "12345678-2-42", false));
+        var app = Open("");
+        Until(app, () => Assert.Contains("Alfa Kft.", app.Find(".co-switch-btn").TextContent));
+        await DisposeComponentsAsync();
+
+        // The phone is removed from the account elsewhere: the next request gets a 401.
+        Api.Store.RemoveDevice(Api.Store.Devices.Single(d => d.Id == Session.DeviceId));
+        await Assert.ThrowsAnyAsync<Exception>(() => Get<IAccountService>().GetProfileAsync());
+        Assert.False(Session.IsSignedIn);
+
+        Auth.ForgetDevice();
+        await SignUpAsync("Nagy Béla");
+        app = Open("");
+        Until(app, () => Assert.Contains("Még nincs vállalkozásod", app.Find(".co-switch-btn").TextContent));
+        Assert.Empty(Get<CompanyContext>().Companies);
+    }
 }
