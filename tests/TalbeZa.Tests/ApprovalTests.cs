@@ -1,4 +1,7 @@
 using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using TalbeZa.Components.Pages;
+using TalbeZa.Services;
 using TalbeZa.Shared.Models;
 
 namespace TalbeZa.Tests;
@@ -45,5 +48,33 @@ public class ApprovalTests(ApiFixture api) : AppTest(api)
         Assert.Equal("denied", Api.Store.LoginRequests.Single(r => r.Id == first.Id).State);
         Assert.Equal("pending", Api.Store.LoginRequests.Single(r => r.Id == second.Id).State);
         Until(app, () => Assert.DoesNotContain($"Kód: {first.Code}", app.Markup));
+    }
+
+    [Fact]
+    public async Task LeavingBeforeTheFirstListArrivesEndsQuietly()
+    {
+        await SignUpAsync();
+        var held = new TaskCompletionSource();
+        Services.AddSingleton(new AuthApi(new HttpClient(new HeldHandler(held.Task)
+            { InnerHandler = new AuthHeaderHandler(Session) { InnerHandler = new HttpClientHandler() } })
+            { BaseAddress = Api.Address }));
+        var app = Open("belepesek");
+        Until(app, () => Assert.Single(app.FindComponents<Approvals>()));
+        Navigation.NavigateTo("profil");
+        Until(app, () => Assert.Empty(app.FindComponents<Approvals>()));
+
+        held.SetResult();
+        await Task.WhenAny(Renderer.UnhandledException, Task.Delay(1000));
+        Assert.False(Renderer.UnhandledException.IsCompleted);
+    }
+
+    /// <summary>Holds every request until the test lets them go.</summary>
+    private sealed class HeldHandler(Task release) : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await release;
+            return await base.SendAsync(request, ct);
+        }
     }
 }

@@ -53,6 +53,23 @@ public class CompanyTests(ApiFixture api) : AppTest(api)
     }
 
     [Fact]
+    public async Task AccessIsGrantedToAnAddressSentAsSoonAsItIsTyped()
+    {
+        await SignUpAsync();
+        var id = await Get<ICompanyService>().CreateAsync(new NewCompanyInput("Hozzá Kft.", "55556666-1-11", false));
+        var other = Api.Store.CreateAccount("Szabó Pál", NewEmail(), Password);
+        var app = Open($"vallalkozas/{id}/hozzaferes");
+        Until(app, () => app.Find("#grant-email"));
+
+        Fill(app, "#grant-email", other.Email);
+        var form = app.Find("#grant-email").Closest("form")!;
+        Assert.False(form.QuerySelector("button[type=submit]")!.HasAttribute("disabled"));
+        form.Submit();
+        Until(app, () => Assert.Contains($"Hozzáférés megadva: {other.Email}", app.Markup));
+        Assert.Equal(CompanyPermission.Viewer, Api.Store.Companies.Single(c => c.Id == id).Members[other.Id]);
+    }
+
+    [Fact]
     public async Task ACompanyOpenedByItsAddressBecomesTheCurrentOne()
     {
         var email = await SignUpAsync();

@@ -37,6 +37,8 @@ public sealed class CompanyContext(ICompanyService companies)
 
     private async Task LoadAsync()
     {
+        // Yields first, so a failure that comes at once clears the task only after the caller stored it.
+        await Task.Yield();
         try
         {
             Companies = await companies.ListAsync();

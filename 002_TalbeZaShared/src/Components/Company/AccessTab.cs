@@ -160,8 +160,8 @@ public class AccessTab : ComponentBase
         // 254 characters is the usual upper bound for an e-mail address.
         __builder.AddAttribute(15, "maxlength", "254");
         __builder.AddAttribute(16, "value", BindConverter.FormatValue(email, culture: null));
-        // The bound value updates on the change event, not on each keystroke.
-        __builder.AddAttribute(17, "onchange", EventCallback.Factory.CreateBinder(this, __value => email = __value, email, culture: null));
+        // The bound value updates on each keystroke, so the button is enabled as soon as an address is typed.
+        __builder.AddAttribute(17, "oninput", EventCallback.Factory.CreateBinder(this, __value => email = __value, email, culture: null));
         __builder.SetUpdatesAttributeName("value");
         __builder.CloseElement();
         __builder.CloseElement();

@@ -190,6 +190,8 @@ public class BankAccountsTab : ComponentBase
         // separators, not to the digits alone.
         builder.AddAttribute(83, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this,
             (ChangeEventArgs e) => number = CompanyRules.FormatBankAccount(e.Value?.ToString())));
+        // Compared against the typed text, so a stripped character is written back out as well.
+        builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(84, "\n                ");

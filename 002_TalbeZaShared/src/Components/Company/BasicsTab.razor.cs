@@ -284,6 +284,8 @@ public class BasicsTab : ComponentBase
             // reaches FormatTaxNumber as null.
             taxNumber = CompanyRules.FormatTaxNumber(e.Value?.ToString());
         }));
+        // Compared against the typed text, so a stripped character is written back out as well.
+        builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
     };
 

@@ -77,6 +77,7 @@ public class NewCompanyDialog : ComponentBase
         builder.AddAttribute(32, "value", tax);
         builder.AddAttribute(33, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this,
             e => tax = CompanyRules.FormatTaxNumber(e.Value?.ToString())));
+        builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(34, "\n        ");

@@ -100,16 +100,18 @@ public class PhonePairingPanel : ComponentBase, IDisposable
         // Stops the loop for the previous code, so its status cannot overwrite the state of the
         // new one.
         polling?.Cancel();
+        // Made before the request, so a panel disposed while it runs has cancelled the new loop's token.
+        polling = new CancellationTokenSource();
+        var token = polling.Token;
         error = null;
         expired = false;
 
         try
         {
             start = await Pairing.StartAsync();
-            polling = new CancellationTokenSource();
             // Not awaited. PollAsync handles its own exceptions, and each loop holds its own code
             // and token.
-            _ = PollAsync(start, polling.Token);
+            _ = PollAsync(start, token);
         }
         catch (Exception e)
         {
