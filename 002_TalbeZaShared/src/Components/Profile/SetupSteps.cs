@@ -15,8 +15,8 @@ public class SetupSteps : ComponentBase
     /// The steps are one fixed markup block, so every profile owner sees the same text and the same
     /// relative "app" download link.
     /// </summary>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.AddMarkupContent(0, "<ol class=\"prof-steps\"><li>Telepítsd a telefonodra az TalbeZa appot: <a href=\"app\" target=\"_blank\">letöltés</a>.</li>\n    <li>Az appban válaszd a <strong>Párosítás QR-kóddal</strong> lehetőséget.</li>\n    <li>Olvasd be a QR-kódot, és erősítsd meg ujjlenyomattal.</li></ol>");
+        builder.AddMarkupContent(0, "<ol class=\"prof-steps\"><li>Telepítsd a telefonodra az TalbeZa appot: <a href=\"app\" target=\"_blank\">letöltés</a>.</li>\n    <li>Az appban válaszd a <strong>Párosítás QR-kóddal</strong> lehetőséget.</li>\n    <li>Olvasd be a QR-kódot, és erősítsd meg ujjlenyomattal.</li></ol>");
     }
 }
