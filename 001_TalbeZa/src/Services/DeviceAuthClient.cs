@@ -80,7 +80,7 @@ public class DeviceAuthClient
         // signature cannot be replayed.
         var challenge = await _api.GetChallengeAsync();
         var signature = await SignAsync(
-            purpose: "login",
+            purpose: AuthPurpose.Login,
             challenge,
             subject: deviceId.ToString(),
             title: "Belépés",
@@ -101,7 +101,7 @@ public class DeviceAuthClient
         // this request, so it cannot be reused as a login.
         var challenge = await _api.GetChallengeAsync();
         var signature = await SignAsync(
-            purpose: "approve-login",
+            purpose: AuthPurpose.ApproveLogin,
             challenge,
             subject: request.Id.ToString(),
             title: "Belépés jóváhagyása",
@@ -133,7 +133,7 @@ public class DeviceAuthClient
 
         var challenge = await _api.GetChallengeAsync();
         var signature = await SignAsync(
-            purpose: "add-device",
+            purpose: AuthPurpose.AddDevice,
             challenge,
             subject,
             title,

@@ -150,9 +150,8 @@ public class DeskSidebar : ComponentBase, IDisposable
     // A felhasználó szerepkörének felirata.
     private static string UserRoleOf(ClaimsPrincipal user)
     {
-        // This is the standard role claim type URI, the value of ClaimTypes.Role. Only the first
-        // role claim is read.
-        var value = user.FindFirst("http://schemas.microsoft.com/ws/2008/06/identity/claims/role")?.Value;
+        // Only the first role claim is read.
+        var value = user.FindFirst(ClaimTypes.Role)?.Value;
 
         // A missing claim or one that does not parse as a UserRole produces an empty label instead
         // of an exception.

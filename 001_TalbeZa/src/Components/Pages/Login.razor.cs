@@ -194,7 +194,7 @@ public class Login : ComponentBase, IDisposable
             builder.AddAttribute(96, "class", "fs-input");
             builder.AddAttribute(97, "type", "email");
             builder.AddAttribute(98, "autocomplete", "username");
-            builder.AddAttribute(99, "maxlength", "254");
+            builder.AddAttribute(99, "maxlength", AccountRules.EmailMaxLength);
             builder.AddAttribute(100, "value", BindConverter.FormatValue(email));
             builder.AddAttribute(101, "oninput", EventCallback.Factory.CreateBinder(this, value => email = value, email));
             // Tells the renderer that oninput updates value, so a re-render does not overwrite
@@ -252,7 +252,7 @@ public class Login : ComponentBase, IDisposable
             builder.AddAttribute(133, "id", "app-name");
             builder.AddAttribute(134, "class", "fs-input");
             builder.AddAttribute(135, "autocomplete", "name");
-            builder.AddAttribute(136, "maxlength", 200);
+            builder.AddAttribute(136, "maxlength", AccountRules.FullNameMaxLength);
             builder.AddAttribute(137, "placeholder", "pl. Kovács Anna");
             builder.AddAttribute(138, "value", BindConverter.FormatValue(fullName));
             builder.AddAttribute(139, "oninput", EventCallback.Factory.CreateBinder(this, value => fullName = value, fullName));
@@ -269,7 +269,7 @@ public class Login : ComponentBase, IDisposable
             builder.AddAttribute(146, "class", "fs-input");
             builder.AddAttribute(147, "type", "email");
             builder.AddAttribute(148, "autocomplete", "email");
-            builder.AddAttribute(149, "maxlength", "254");
+            builder.AddAttribute(149, "maxlength", AccountRules.EmailMaxLength);
             builder.AddAttribute(150, "value", BindConverter.FormatValue(email));
             builder.AddAttribute(151, "oninput", EventCallback.Factory.CreateBinder(this, value => email = value, email));
             builder.SetUpdatesAttributeName("value");
@@ -456,13 +456,13 @@ public class Login : ComponentBase, IDisposable
         if (busy) Auth.CancelPending();
         return LoginAsync();
     }
-    private Task PasswordAsync() => RunAsync(() => Auth.AddWithPasswordAsync(this.email, password));
+    private Task PasswordAsync() => RunAsync(() => Auth.AddWithPasswordAsync(email, password));
     private Task RegisterAsync()
     {
         // Az első hiba nyerjen: név → e-mail → jelszó → az egyezőség.
-        error = Shared.Validation.AccountRules.ValidateFullName(fullName)
-                ?? Shared.Validation.AccountRules.ValidateEmail(email)
-                ?? Shared.Validation.AccountRules.ValidatePassword(password)
+        error = AccountRules.ValidateFullName(fullName)
+                ?? AccountRules.ValidateEmail(email)
+                ?? AccountRules.ValidatePassword(password)
                 ?? (password != again ? "A két jelszó nem egyezik." : null);
         if (error is not null) return Task.CompletedTask;
         return RunAsync(() => Auth.RegisterAsync(fullName, email, password));

@@ -158,7 +158,7 @@ public class AccessTab : ComponentBase
         builder.AddAttribute(13, "class", "fs-input");
         builder.AddAttribute(14, "type", "email");
         // 254 characters is the usual upper bound for an e-mail address.
-        builder.AddAttribute(15, "maxlength", "254");
+        builder.AddAttribute(15, "maxlength", AccountRules.EmailMaxLength);
         builder.AddAttribute(16, "value", BindConverter.FormatValue(email, culture: null));
         // The bound value updates on each keystroke, so the button is enabled as soon as an address is typed.
         builder.AddAttribute(17, "oninput", EventCallback.Factory.CreateBinder(this, value => email = value, email, culture: null));

@@ -81,7 +81,7 @@ public class BasicsTab : ComponentBase
         builder.OpenElement(9, "div");
         builder.AddAttribute(10, "class", "fs-grid");
         builder.AddContent(11, Field("fs-field wide", "co-name", "Név",
-            TextInput("co-name", 200, name, v => name = v!)));
+            TextInput("co-name", CompanyRules.NameMaxLength, name, v => name = v!)));
         builder.AddContent(12, Field("fs-field", "co-form", "Forma", FormSelect));
         builder.AddContent(13, Field("fs-field", "co-status", "Állapot",
             EnumSelect("co-status", status, v => status = v, CompanyTexts.Status)));
@@ -409,7 +409,7 @@ public class BasicsTab : ComponentBase
         {
             // Every exception becomes a displayed message. The edited values stay in the fields so
             // the user can retry.
-            error = Services.Errors.Message(ex);
+            error = Errors.Message(ex);
         }
         finally
         {

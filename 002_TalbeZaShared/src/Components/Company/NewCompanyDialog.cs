@@ -53,7 +53,7 @@ public class NewCompanyDialog : ComponentBase
         builder.OpenElement(16, "input");
         builder.AddAttribute(17, "id", "new-co-name");
         builder.AddAttribute(18, "class", "fs-input");
-        builder.AddAttribute(19, "maxlength", 200);
+        builder.AddAttribute(19, "maxlength", CompanyRules.NameMaxLength);
         builder.AddAttribute(20, "value", BindConverter.FormatValue(name));
         // Binding on input keeps name current on every keystroke; the null-forgiving assignment
         // relies on text inputs never reporting null.

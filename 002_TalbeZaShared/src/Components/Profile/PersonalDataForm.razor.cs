@@ -53,7 +53,7 @@ public class PersonalDataForm : ComponentBase
         builder.AddAttribute(7, "id", "prof-name");
         builder.AddAttribute(8, "class", "fs-input");
         builder.AddAttribute(9, "autocomplete", "name");
-        builder.AddAttribute(10, "maxlength", 200);
+        builder.AddAttribute(10, "maxlength", AccountRules.FullNameMaxLength);
         builder.AddAttribute(11, "value", BindConverter.FormatValue(fullName));
         builder.AddAttribute(12, "oninput",
             EventCallback.Factory.CreateBinder(this, (string value) => fullName = value, fullName));
@@ -89,7 +89,7 @@ public class PersonalDataForm : ComponentBase
         builder.AddAttribute(30, "class", "fs-input");
         builder.AddAttribute(31, "type", "email");
         builder.AddAttribute(32, "autocomplete", "email");
-        builder.AddAttribute(33, "maxlength", 254);
+        builder.AddAttribute(33, "maxlength", AccountRules.EmailMaxLength);
         builder.AddAttribute(34, "value", BindConverter.FormatValue(email));
         builder.AddAttribute(35, "oninput",
             EventCallback.Factory.CreateBinder(this, (string value) => email = value, email));
