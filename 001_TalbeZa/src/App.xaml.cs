@@ -10,9 +10,7 @@ namespace TalbeZa
         protected override Window CreateWindow(IActivationState? activationState)
         {
             // Every window the platform asks for gets a new MainPage.
-            var window = new Window(new MainPage()) { Title = "TalbeZa" };
-
-            return window;
+            return new Window(new MainPage()) { Title = "TalbeZa" };
         }
     }
 }

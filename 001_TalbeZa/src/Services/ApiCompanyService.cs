@@ -72,9 +72,6 @@ public class ApiCompanyService(HttpClient http) : ICompanyService
     public async Task GrantAccessAsync(Guid companyId, GrantAccessInput input) =>
         await AuthApi.EnsureSuccessAsync(await http.PutAsJsonAsync($"api/companies/{companyId}/members", input));
 
-    public async Task RemoveAccessAsync(Guid companyId, int userId)
-    {
-        var response = await http.DeleteAsync($"api/companies/{companyId}/members/{userId}");
-        await AuthApi.EnsureSuccessAsync(response);
-    }
+    public async Task RemoveAccessAsync(Guid companyId, int userId) =>
+        await AuthApi.EnsureSuccessAsync(await http.DeleteAsync($"api/companies/{companyId}/members/{userId}"));
 }

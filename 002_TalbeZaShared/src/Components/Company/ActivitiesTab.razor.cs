@@ -181,9 +181,9 @@ public class ActivitiesTab : ComponentBase
         foreach (var option in Enum.GetValues<ActivityCodeType>())
         {
             builder.OpenElement(80, "option");
-            // Boxed so the option value is the enum's text form, which the binder on the select
-            // parses back into `ActivityCodeType`.
-            builder.AddAttribute(81, "value", (object)option);
+            // The option value is the enum's text form, which the binder on the select parses back
+            // into `ActivityCodeType`.
+            builder.AddAttribute(81, "value", option);
             builder.AddContent(82, CompanyTexts.Activity(option));
             builder.CloseElement();
         }

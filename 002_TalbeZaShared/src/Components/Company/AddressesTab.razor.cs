@@ -187,7 +187,7 @@ public class AddressesTab : ComponentBase
             // The enum is formatted with no culture and each option's value is the enum item
             // itself. The select therefore shows the current type and binds back to an
             // AddressType.
-            builder.AddAttribute(75, "value", BindConverter.FormatValue(type, (CultureInfo?)null));
+            builder.AddAttribute(75, "value", BindConverter.FormatValue(type));
             builder.AddAttribute(76, "onchange", EventCallback.Factory.CreateBinder<AddressType>(this, value => type = value, type));
             builder.SetUpdatesAttributeName("value");
             foreach (var item in Enum.GetValues<AddressType>())

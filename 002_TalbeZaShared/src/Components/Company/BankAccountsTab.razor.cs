@@ -204,9 +204,9 @@ public class BankAccountsTab : ComponentBase
         builder.AddAttribute(89, "id", "bank-name");
         builder.AddAttribute(90, "class", "fs-input");
         builder.AddAttribute(91, "maxlength", "150");
-        builder.AddAttribute(92, "value", BindConverter.FormatValue(bankName, (CultureInfo?)null));
+        builder.AddAttribute(92, "value", BindConverter.FormatValue(bankName));
         builder.AddAttribute(93, "onchange",
-            EventCallback.Factory.CreateBinder(this, (string? value) => bankName = value, bankName, (CultureInfo?)null));
+            EventCallback.Factory.CreateBinder(this, (string? value) => bankName = value, bankName));
         // Tells the renderer that the browser changes "value" itself, so it compares against the
         // bound field rather than re-setting the attribute on every render.
         builder.SetUpdatesAttributeName("value");
@@ -222,9 +222,9 @@ public class BankAccountsTab : ComponentBase
         builder.AddAttribute(99, "id", "bank-cur");
         builder.AddAttribute(100, "class", "fs-input");
         builder.AddAttribute(101, "maxlength", "3");
-        builder.AddAttribute(102, "value", BindConverter.FormatValue(currency, (CultureInfo?)null));
+        builder.AddAttribute(102, "value", BindConverter.FormatValue(currency));
         builder.AddAttribute(103, "onchange",
-            EventCallback.Factory.CreateBinder(this, (string? value) => currency = value, currency, (CultureInfo?)null));
+            EventCallback.Factory.CreateBinder(this, (string? value) => currency = value, currency));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
@@ -238,9 +238,9 @@ public class BankAccountsTab : ComponentBase
         builder.AddAttribute(109, "id", "bank-iban");
         builder.AddAttribute(110, "class", "fs-input");
         builder.AddAttribute(111, "maxlength", "42");
-        builder.AddAttribute(112, "value", BindConverter.FormatValue(iban, (CultureInfo?)null));
+        builder.AddAttribute(112, "value", BindConverter.FormatValue(iban));
         builder.AddAttribute(113, "onchange",
-            EventCallback.Factory.CreateBinder(this, (string? value) => iban = value, iban, (CultureInfo?)null));
+            EventCallback.Factory.CreateBinder(this, (string? value) => iban = value, iban));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
@@ -254,9 +254,9 @@ public class BankAccountsTab : ComponentBase
         builder.AddAttribute(119, "id", "bank-swift");
         builder.AddAttribute(120, "class", "fs-input");
         builder.AddAttribute(121, "maxlength", "11");
-        builder.AddAttribute(122, "value", BindConverter.FormatValue(swift, (CultureInfo?)null));
+        builder.AddAttribute(122, "value", BindConverter.FormatValue(swift));
         builder.AddAttribute(123, "onchange",
-            EventCallback.Factory.CreateBinder(this, (string? value) => swift = value, swift, (CultureInfo?)null));
+            EventCallback.Factory.CreateBinder(this, (string? value) => swift = value, swift));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
@@ -306,9 +306,9 @@ public class BankAccountsTab : ComponentBase
         builder.AddAttribute(148, "type", "checkbox");
         // The checkbox binds to "checked", not "value", which is why SetUpdatesAttributeName below
         // names "checked".
-        builder.AddAttribute(149, "checked", BindConverter.FormatValue(primary, (CultureInfo?)null));
+        builder.AddAttribute(149, "checked", BindConverter.FormatValue(primary));
         builder.AddAttribute(150, "onchange",
-            EventCallback.Factory.CreateBinder(this, (bool value) => primary = value, primary, (CultureInfo?)null));
+            EventCallback.Factory.CreateBinder(this, (bool value) => primary = value, primary));
         builder.SetUpdatesAttributeName("checked");
         builder.CloseElement();
         builder.AddMarkupContent(151, " Alapértelmezett bankszámla");
@@ -380,7 +380,7 @@ public class BankAccountsTab : ComponentBase
             // parent is expected to reload it when Changed fires.
             await Changed.InvokeAsync();
         }
-        catch (Exception ex) { dialogError = Services.Errors.Message(ex); }
+        catch (Exception ex) { dialogError = Errors.Message(ex); }
         finally { busy = false; }
     }
 
@@ -398,6 +398,6 @@ public class BankAccountsTab : ComponentBase
             // Only a successful delete triggers a reload. On failure the row stays in the list.
             await Changed.InvokeAsync();
         }
-        catch (Exception ex) { error = Services.Errors.Message(ex); }
+        catch (Exception ex) { error = Errors.Message(ex); }
     }
 }
